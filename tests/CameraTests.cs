@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
+using BGAPI2;
 using HalconDotNet;
-using VisionLib;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -10,20 +13,30 @@ using Xunit;
 namespace VisionLib.Tests
 {
     /// <summary>
-    /// Writes the stand-in cameras' pictures and opens them once for the process.
+    /// Writes the stand-in cameras' pictures into a folder of its own and opens the cameras once
+    /// for the process.
     /// </summary>
-    public class OpenedCameras
+    public class OpenedCameras : IDisposable
     {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "VisionLibTests" + Guid.NewGuid().ToString("N"));
+        public readonly string Folder = NewFolder();
         public readonly bool Opened;
 
         public OpenedCameras()
         {
-            Directory.CreateDirectory(Folder);
             WritePicture(Folder, CameraTest.Cam1, 4, 3, 10);
             WritePicture(Folder, CameraTest.Cam2, 5, 2, 20);
             Environment.SetEnvironmentVariable("BGAPI2_IMAGES", Folder);
             Opened = CameraTest.Instance.OpenCameras();
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Folder, true);
+        }
+
+        public static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "VisionLibTests" + Guid.NewGuid().ToString("N"))).FullName;
         }
 
         /// <summary>An 8-bit PGM whose pixel i is first + i.</summary>
@@ -37,19 +50,25 @@ namespace VisionLib.Tests
             File.WriteAllBytes(Path.Combine(folder, camera + ".pgm"), file);
         }
 
-        /// <summary>The image's width, height and pixels.</summary>
-        public static Tuple<int, int, byte[]> Read(HObject image)
+        /// <summary>The image as "width x height: first pixel", or "empty".</summary>
+        public static string Describe(HObject image)
         {
             HOperatorSet.GetImagePointer1(image, out HTuple pointer, out HTuple type, out HTuple width, out HTuple height);
-            byte[] pixels = new byte[width.I * height.I];
-            if (pixels.Length > 0)
-                Marshal.Copy(pointer.IP, pixels, 0, pixels.Length);
-            return Tuple.Create(width.I, height.I, pixels);
+            return width.I == 0 ? "empty" : width.I + "x" + height.I + ": " + Marshal.ReadByte(pointer.IP);
+        }
+
+        /// <summary>The stand-in camera's own node, to see what the camera was set to.</summary>
+        public static Node CameraNode(string camera, string node)
+        {
+            return SystemList.Instance.Values.First().Interfaces.Values.First().Devices.Values
+                .First(device => device.DisplayName == camera).RemoteNodeList[node];
         }
     }
 
     public class CameraTests : IClassFixture<OpenedCameras>
     {
+        private const string Cam1 = CameraTest.Cam1;
+        private const string Cam2 = CameraTest.Cam2;
         private readonly OpenedCameras cameras;
         private readonly CameraTest camera = CameraTest.Instance;
 
@@ -58,21 +77,184 @@ namespace VisionLib.Tests
             this.cameras = cameras;
         }
 
+        private string Grab(string name, int timeOut = 1000)
+        {
+            camera.GrabImge(name, out bool grabbed, out HObject image, timeOut);
+            return grabbed + " " + OpenedCameras.Describe(image);
+        }
+
         [Fact]
-        public void GrabImgeReturnsEachCamerasPicture()
+        public void OpenCamerasSetsTriggerOnSourceAllAndGainOneAndKeepsExposure()
         {
             Assert.True(cameras.Opened);
-            camera.GrabImge(CameraTest.Cam1, out bool grabbed1, out HObject image1, 1000);
-            camera.GrabImge(CameraTest.Cam2, out bool grabbed2, out HObject image2, 1000);
+            foreach (string name in new[] { Cam1, Cam2 })
+            {
+                Assert.Equal("On", OpenedCameras.CameraNode(name, "TriggerMode").Value);
+                Assert.Equal("All", OpenedCameras.CameraNode(name, "TriggerSource").Value);
+                Assert.Equal(1.0, OpenedCameras.CameraNode(name, "Gain").Value);
+                Assert.Equal(5000.0, OpenedCameras.CameraNode(name, "ExposureTime").Value);
+            }
+        }
 
-            Assert.True(grabbed1);
-            Assert.True(grabbed2);
-            var picture1 = OpenedCameras.Read(image1);
-            var picture2 = OpenedCameras.Read(image2);
-            Assert.Equal(Tuple.Create(4, 3), Tuple.Create(picture1.Item1, picture1.Item2));
-            Assert.Equal(new byte[] { 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21 }, picture1.Item3);
-            Assert.Equal(Tuple.Create(5, 2), Tuple.Create(picture2.Item1, picture2.Item2));
-            Assert.Equal(20, picture2.Item3[0]);
+        [Fact]
+        public void GrabImgeReturnsWhatTheCameraSeesNow()
+        {
+            Assert.Equal("True 4x3: 10", Grab(Cam1));
+            Assert.Equal("True 5x2: 20", Grab(Cam2));
+            try
+            {
+                OpenedCameras.WritePicture(cameras.Folder, Cam1, 2, 2, 90);
+                Assert.Equal("True 2x2: 90", Grab(Cam1));
+            }
+            finally
+            {
+                OpenedCameras.WritePicture(cameras.Folder, Cam1, 4, 3, 10);
+            }
+        }
+
+        [Fact]
+        public void GrabImgeTimesOutEmptyWhenTheTriggerSourceIsNotSoftware()
+        {
+            try
+            {
+                camera.SetTrgModeSource(Cam1, true, "Line0");
+                Assert.Equal("False empty", Grab(Cam1, 300));
+            }
+            finally
+            {
+                camera.SetTrgModeSource(Cam1, true, "All");
+            }
+        }
+
+        [Fact]
+        public void FramesComeWithoutTriggerWhenTriggerModeIsOff()
+        {
+            camera.ClearImageObjList(Cam2);
+            Assert.False(camera.GetCurrentImgObj(Cam2, out HObject none));
+            try
+            {
+                camera.SetTrgModeSource(Cam2, false);
+                Assert.True(camera.WaitForImageReady(Cam2, out HObject image, 1000));
+                Assert.Equal("5x2: 20", OpenedCameras.Describe(image));
+            }
+            finally
+            {
+                camera.SetTrgModeSource(Cam2, true, "All");
+                Thread.Sleep(300);
+            }
+        }
+
+        [Fact]
+        public void RowAndColumnFlagsRouteFramesToTheirQueuesAndColumnWins()
+        {
+            try
+            {
+                camera.IsRowCam = true;
+                Assert.StartsWith("False", Grab(Cam1));
+                Assert.Single(camera.RowImageObjectQueueDictionary[Cam1]);
+                camera.IsColumnCam = true;
+                Assert.StartsWith("False", Grab(Cam1));
+                Assert.Single(camera.ColumnImageObjectQueueDictionary[Cam1]);
+                Assert.Single(camera.RowImageObjectQueueDictionary[Cam1]);
+            }
+            finally
+            {
+                camera.IsRowCam = camera.IsColumnCam = false;
+                camera.RowImageObjectQueueDictionary[Cam1].Clear();
+                camera.ColumnImageObjectQueueDictionary[Cam1].Clear();
+            }
+        }
+
+        [Fact]
+        public void ExposureIsWrittenAndReadBackButAChangeOfOneIsSkipped()
+        {
+            try
+            {
+                camera.SetShutter(Cam1, 7000);
+                camera.GetShutter(Cam1, out double shutter);
+                Assert.Equal(7000, shutter);
+                BaumerSDK.SetShutter(Cam1, 7001);
+                Assert.Equal(7000, BaumerSDK.GetShutter(Cam1));
+            }
+            finally
+            {
+                camera.SetShutter(Cam1, 5000);
+            }
+        }
+
+        [Fact]
+        public void SetGainSetsTheCamerasGain()
+        {
+            try
+            {
+                camera.SetGain(Cam2, 2.5);
+                Assert.Equal(2.5, OpenedCameras.CameraNode(Cam2, "Gain").Value);
+            }
+            finally
+            {
+                camera.SetGain(Cam2, 1);
+            }
+        }
+
+        [Fact]
+        public void TrigModeTurnsTriggerOffAndOnWithSourceAll()
+        {
+            try
+            {
+                BaumerSDK.SetTrigMode(Cam1, true);
+                Assert.Equal("Software", OpenedCameras.CameraNode(Cam1, "TriggerSource").Value);
+                BaumerSDK.TrigMode(Cam1, false);
+                Assert.Equal("Off", OpenedCameras.CameraNode(Cam1, "TriggerMode").Value);
+                BaumerSDK.TrigMode(Cam1, true);
+                Assert.Equal("On", OpenedCameras.CameraNode(Cam1, "TriggerMode").Value);
+                Assert.Equal("All", OpenedCameras.CameraNode(Cam1, "TriggerSource").Value);
+            }
+            finally
+            {
+                camera.SetTrgModeSource(Cam1, true, "All");
+                Thread.Sleep(300);
+                camera.ClearImageObjList(Cam1);
+            }
+        }
+
+        [Fact]
+        public void SoftTrigTakesOneFrame()
+        {
+            camera.ClearImageObjList(Cam2);
+            BaumerSDK.SoftTrig(Cam2);
+            Thread.Sleep(300);
+            Assert.True(camera.GetCurrentImgObj(Cam2, out HObject image));
+            Assert.False(camera.GetCurrentImgObj(Cam2, out image));
+        }
+
+        [Fact]
+        public void SetCameraOutPutSetsTheUserOutputValue()
+        {
+            BaumerSDK.SetCameraOutPut(Cam1, true);
+            Assert.Equal(true, OpenedCameras.CameraNode(Cam1, "UserOutputValue").Value);
+            BaumerSDK.SetCameraOutPut(Cam1, false);
+            Assert.Equal(false, OpenedCameras.CameraNode(Cam1, "UserOutputValue").Value);
+        }
+
+        [Fact]
+        public void ImageGotIsRaisedOnceAFrameWithTheCamerasName()
+        {
+            var frames = new List<string>();
+            BaumerSDK.bSdkImageGot handler = (name, image, bmp) =>
+            {
+                lock (frames) frames.Add(name + " " + OpenedCameras.Describe(image));
+            };
+            BaumerSDK.ImageGot += handler;
+            try
+            {
+                camera.SoftTrigger(Cam2);
+                Thread.Sleep(300);
+            }
+            finally
+            {
+                BaumerSDK.ImageGot -= handler;
+            }
+            Assert.Equal(new[] { "Cam2 5x2: 20" }, frames);
         }
     }
 }
