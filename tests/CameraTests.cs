@@ -57,11 +57,15 @@ namespace VisionLib.Tests
             return width.I == 0 ? "empty" : width.I + "x" + height.I + ": " + Marshal.ReadByte(pointer.IP);
         }
 
-        /// <summary>The stand-in camera's own node, to see what the camera was set to.</summary>
+        /// <summary>The stand-in cameras themselves, to see what they were set to.</summary>
+        public static IEnumerable<Device> Devices()
+        {
+            return SystemList.Instance.Values.First().Interfaces.Values.First().Devices.Values;
+        }
+
         public static Node CameraNode(string camera, string node)
         {
-            return SystemList.Instance.Values.First().Interfaces.Values.First().Devices.Values
-                .First(device => device.DisplayName == camera).RemoteNodeList[node];
+            return Devices().First(device => device.DisplayName == camera).RemoteNodeList[node];
         }
     }
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BGAPI2;
-using BGAPI2.Exceptions;
 using HalconDotNet;
 using Xunit;
 
@@ -58,7 +57,7 @@ namespace VisionLib.Tests
             OpenInThisDomain(out bool opened);
             CameraTest.Instance.CloseSystem();
             string result = opened.ToString();
-            foreach (Device device in SystemList.Instance.Values.First().Interfaces.Values.First().Devices.Values)
+            foreach (Device device in OpenedCameras.Devices())
             {
                 result += " " + device.DataStreams.Values.First().BufferList.Count;
                 device.Open();
