@@ -40,8 +40,7 @@ namespace VisionLib
                 ImageGot?.Invoke(str, Hobj, Bmp);
             };
 
-            // Always returns 1. Failures in the system scan are absorbed inside bmSdk and do not
-            // reach the caller.
+            // Returns 0, or 1 when the system or interface scan failed.
             return bSdk.IniBaumerSys();
         }
 
@@ -242,8 +241,7 @@ namespace VisionLib
 
 
 
-            // Always returns 1, whatever returnCode holds.
-            return 1;
+            return returnCode;
         }
 
 
@@ -256,8 +254,8 @@ namespace VisionLib
         {
             CamNum = 0;
             bool flag = false;
-            // Walks all 8 slots, including ones IniBaumerSys never filled.
-            for (int i = 0; i <= deviceList.Length - 1; i++)
+            // Walks only the slots IniBaumerSys filled.
+            for (int i = 0; i <= devicelistcount - 1; i++)
             {
                 if (flag)
                 {
@@ -328,15 +326,14 @@ namespace VisionLib
                             m_GrayPal[CamNo].Entries[j] = Color.FromArgb(255, j, j, j);
                         }
 
-                        // Only slots 0 and 1 get a frame handler. A third camera would acquire,
-                        // but its frames would never be delivered.
+                        // Slot 0 gets the first frame handler, every later slot the second.
                         if (CamNo == 0)
                         {
                             mDataStream[CamNo].NewBufferEvent += new BGAPI2.Events.DataStreamEventControl.NewBufferEventHandler(mDataStream_NewBufferEvent0);
                             mDataStream[CamNo].RegisterNewBufferEvent(BGAPI2.Events.EventMode.EventHandlerThread);
                         }
 
-                        if (CamNo == 1)
+                        if (CamNo >= 1)
                         {
                             mDataStream[CamNo].NewBufferEvent += new BGAPI2.Events.DataStreamEventControl.NewBufferEventHandler(mDataStream_NewBufferEvent1);
                             mDataStream[CamNo].RegisterNewBufferEvent(BGAPI2.Events.EventMode.EventHandlerThread);
@@ -524,20 +521,13 @@ namespace VisionLib
 
         public void SetGain(string CamName, double Gain)
         {
-            // No break here, so every slot carrying this name is set. Gain write errors are
-            // swallowed.
+            // No break here, so every slot carrying this name is set. Gain write errors reach the
+            // caller.
             for (int i = 0; i <= CameraName.Length - 1; i++)
             {
                 if (CamName.Trim().Equals(CameraName[i].Trim()))
                 {
-                    try
-                    {
-                        mDevice[i].RemoteNodeList["Gain"].Value = Gain;
-                    }
-                    catch
-                    {
-
-                    }
+                    mDevice[i].RemoteNodeList["Gain"].Value = Gain;
                 }
             }
         }

@@ -80,7 +80,7 @@ namespace VisionLib
         public const string Cam2 = "Cam2";
 
         /// <summary>
-        /// Returns false if any stage throws. The shutter arguments are overwritten with each
+        /// Returns false if any stage throws or a camera is absent. The shutter arguments are overwritten with each
         /// camera's current exposure, so the parameters passed in have no effect.
         /// </summary>
         public bool OpenCameras(double Cam1shutter = 3000, double Cam2shutter = 3000, double Cam3shutter = 3000, double Cam4shutter = 3000)
@@ -109,6 +109,8 @@ namespace VisionLib
                 // The camera DisplayName must equal "Cam1" or "Cam2". Frames are keyed by that
                 // name.
                 BaumerSDK.IniBaumerCameraBySN(Cam1, Convert.ToInt64(ImageHeightUnder.D), Convert.ToInt64(ImageWidthUnder.D), out CamNum);
+                // CamNum stays 0 when no camera has this name.
+                if (CamNum == 0) ReturnBool = false;
 
             }
             catch (Exception ex)
@@ -120,6 +122,7 @@ namespace VisionLib
             {
                 BaumerSDK.IniBaumerCameraBySN(Cam2,
                     Convert.ToInt64(ImageHeightUnder.D), Convert.ToInt64(ImageWidthUnder.D), out CamNum);
+                if (CamNum == 0) ReturnBool = false;
 
             }
             catch (Exception ex)
@@ -179,11 +182,13 @@ namespace VisionLib
                     }
                     if (ImageObjectQueueDictionary[Cam1].Count > 50)
                     {
-                        ImageObjectQueueDictionary[Cam1].Clear();
+                        lock (ImageLockDictionary[Cam1])
+                            ImageObjectQueueDictionary[Cam1].Clear();
                     }
                     if (ImageObjectQueueDictionary[Cam2].Count > 50)
                     {
-                        ImageObjectQueueDictionary[Cam2].Clear();
+                        lock (ImageLockDictionary[Cam2])
+                            ImageObjectQueueDictionary[Cam2].Clear();
                     }
 
 
@@ -198,6 +203,9 @@ namespace VisionLib
 
         private void BaumerSDK_ImageGot(string CameraName, HObject img, Bitmap bmp)
         {
+            // Frames of other cameras opened through BaumerSDK are not queued here.
+            if (!ImageLockDictionary.ContainsKey(CameraName))
+                return;
             // Per-camera lock, shared with ClearImageObjList and GetCurrentImgObj.
             lock (ImageLockDictionary[CameraName])
             {
@@ -230,10 +238,9 @@ namespace VisionLib
                     MessageBox.Show("图片采集回调函数异常：" + ex.Message.ToString());
                 }
 
+                // Set under the lock, so ClearImageObjList drops a frame and its signal together.
+                ImageReadyDictionary[CameraName].Set();
             }
-
-            // Set after the lock is released, so a waiter wakes with the frame already queued.
-            ImageReadyDictionary[CameraName].Set();
         }
         
         public void GrabImge(string CamName, out bool IsTrue, out HObject Img, int TimeOut = 2000)
@@ -249,7 +256,6 @@ namespace VisionLib
         {
             if (!ImageReadyDictionary.ContainsKey(ccdName))
                 return;
-            ImageReadyDictionary[ccdName].Reset();
 
             lock (ImageLockDictionary[ccdName])
             {
@@ -260,6 +266,7 @@ namespace VisionLib
                 }
 
                 ImageObjectQueueDictionary[ccdName].Clear();
+                ImageReadyDictionary[ccdName].Reset();
             }
         }
 
@@ -285,8 +292,10 @@ namespace VisionLib
             {
                 if (ImageObjectQueueDictionary[CamName].Count > 0)
                 {
-                    // Returns a copy, but the dequeued original is not disposed here.
-                    HOperatorSet.CopyImage(ImageObjectQueueDictionary[CamName].Dequeue(), out currImg);
+                    // Returns a copy and disposes the dequeued original.
+                    HObject queuedImg = ImageObjectQueueDictionary[CamName].Dequeue();
+                    HOperatorSet.CopyImage(queuedImg, out currImg);
+                    queuedImg.Dispose();
                     IsTrue = true;
                 }
             }

@@ -98,6 +98,8 @@ namespace VisionLib.Tests
                 Assert.Equal(1.0, OpenedCameras.CameraNode(name, "Gain").Value);
                 Assert.Equal(5000.0, OpenedCameras.CameraNode(name, "ExposureTime").Value);
             }
+            Assert.Equal(1, BaumerSDK.IniBaumerCameraBySN("Cam3", 0, 0, out int camNum));
+            Assert.Equal(0, camNum);
         }
 
         [Fact]

@@ -74,5 +74,23 @@ namespace VisionLib.Tests
         {
             Assert.Equal("True 0 0 False", RunFresh(OpenAndClose, CameraTest.Cam1, CameraTest.Cam2));
         }
+
+        private static void OpenAThirdCameraAndTriggerIt()
+        {
+            OpenInThisDomain(out bool opened);
+            BaumerSDK.IniBaumerCameraBySN("Cam3", 0, 0, out int camNum);
+            string result = opened + " " + camNum;
+            BaumerSDK.ImageGot += (name, image, bmp) => result += " " + name;
+            BaumerSDK.SoftTrig("Cam3");
+            System.Threading.Thread.Sleep(300);
+            CameraTest.Instance.CloseSystem();
+            AppDomain.CurrentDomain.SetData("result", result);
+        }
+
+        [Fact]
+        public void ImageGotIsRaisedForAThirdCamera()
+        {
+            Assert.Equal("True 3 Cam3", RunFresh(OpenAThirdCameraAndTriggerIt, CameraTest.Cam1, CameraTest.Cam2, "Cam3"));
+        }
     }
 }
