@@ -365,8 +365,7 @@ namespace VisionLib
             try
             {
                 deviceID = ((BGAPI2.DataStream)sender).Parent.DisplayName;
-                BGAPI2.Buffer mBufferfilled = null;
-                mBufferfilled = mDSEvent.BufferObj;
+                BGAPI2.Buffer mBufferfilled = mDSEvent.BufferObj;
 
                 if (mBufferfilled == null)
                 {
@@ -388,7 +387,7 @@ namespace VisionLib
 
                     // GenImage1 treats the buffer as 8-bit single channel, Width×Height bytes. A
                     // 1920×1182 frame is 2,269,440 bytes.
-                    HalconDotNet.HObject hobj = new HalconDotNet.HObject();
+                    HalconDotNet.HObject hobj;
                     HalconDotNet.HOperatorSet.GenImage1(out hobj,
                             new HalconDotNet.HTuple("byte"),
                             new HalconDotNet.HTuple(bitmapWidth),
@@ -419,8 +418,7 @@ namespace VisionLib
             try
             {
                 deviceID = ((BGAPI2.DataStream)sender).Parent.DisplayName;
-                BGAPI2.Buffer mBufferfilled = null;
-                mBufferfilled = mDSEvent.BufferObj;
+                BGAPI2.Buffer mBufferfilled = mDSEvent.BufferObj;
                 if (mBufferfilled == null)
                 {
                     return;
@@ -438,7 +436,7 @@ namespace VisionLib
                     int bitmapHeigth = (Int32)mBufferfilled.Height;
 
 
-                    HalconDotNet.HObject hobj = new HalconDotNet.HObject();
+                    HalconDotNet.HObject hobj;
                     HalconDotNet.HOperatorSet.GenImage1(out hobj,
                             new HalconDotNet.HTuple("byte"),
                             new HalconDotNet.HTuple(bitmapWidth),

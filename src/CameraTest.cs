@@ -212,8 +212,6 @@ namespace VisionLib
                 try
                 {
                     HObject currImg;
-                    HOperatorSet.GenEmptyObj(out currImg);
-                    currImg.Dispose();
                     // Copies the image because the driver disposes its own image after the
                     // callback returns.
                     HOperatorSet.CopyImage(img, out currImg);
@@ -274,7 +272,6 @@ namespace VisionLib
         public bool WaitForImageReady(string ccdName, out HObject img, int milliSecond = 2000)
         {
             bool IsTrue = false;
-            img = new HObject();
             HOperatorSet.GenEmptyObj(out img);
             // On timeout the result is false and img stays an empty object.
             if (ImageReadyDictionary[ccdName].Wait(milliSecond))
@@ -309,7 +306,6 @@ namespace VisionLib
 
         public void GetShutter(string CamName, out double shutter)
         {
-            shutter = 0;
             shutter = BaumerSDK.GetShutter(CamName);
 
         }
