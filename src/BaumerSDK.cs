@@ -253,11 +253,11 @@ namespace VisionLib
         public int IniBaumerCameraBySN(string SN, Int64 Height, Int64 Width, out int CamNum)
         {
             CamNum = 0;
-            bool flag = false;
+            bool found = false;
             // Walks only the slots IniBaumerSys filled.
             for (int i = 0; i <= devicelistcount - 1; i++)
             {
-                if (flag)
+                if (found)
                 {
                     break;
                 }
@@ -348,7 +348,7 @@ namespace VisionLib
                         // CamNo counts opened cameras. Close iterates exactly this many slots.
                         CamNo++;
                         CamNum = CamNo;
-                        flag = true;
+                        found = true;
                         break;
                     }
                 }
@@ -361,10 +361,10 @@ namespace VisionLib
         #region 图像回调
         private void mDataStream_NewBufferEvent0(object sender, BGAPI2.Events.NewBufferEventArgs mDSEvent)
         {
-            string deviceID = "";
+            string deviceName = "";
             try
             {
-                deviceID = ((BGAPI2.DataStream)sender).Parent.DisplayName;
+                deviceName = ((BGAPI2.DataStream)sender).Parent.DisplayName;
                 BGAPI2.Buffer mBufferfilled = mDSEvent.BufferObj;
 
                 if (mBufferfilled == null)
@@ -397,7 +397,7 @@ namespace VisionLib
                     // Raised while the HALCON image is still built over the driver buffer, so
                     // subscribers must copy it before returning. The buffer is requeued and the
                     // image disposed right after. The Bitmap argument is always a 1×1 placeholder.
-                    ImageGot( deviceID, hobj, new Bitmap(1,1));
+                    ImageGot( deviceName, hobj, new Bitmap(1,1));
 
 
                     mBufferfilled.QueueBuffer();
@@ -414,10 +414,10 @@ namespace VisionLib
 
         private void mDataStream_NewBufferEvent1(object sender, BGAPI2.Events.NewBufferEventArgs mDSEvent)
         {
-            string deviceID = "";
+            string deviceName = "";
             try
             {
-                deviceID = ((BGAPI2.DataStream)sender).Parent.DisplayName;
+                deviceName = ((BGAPI2.DataStream)sender).Parent.DisplayName;
                 BGAPI2.Buffer mBufferfilled = mDSEvent.BufferObj;
                 if (mBufferfilled == null)
                 {
@@ -443,7 +443,7 @@ namespace VisionLib
                             new HalconDotNet.HTuple(bitmapHeigth),
                             new HalconDotNet.HTuple(imagePointer));
 
-                    ImageGot(deviceID, hobj, new Bitmap(1, 1));
+                    ImageGot(deviceName, hobj, new Bitmap(1, 1));
 
 
                     mBufferfilled.QueueBuffer();
