@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using BGAPI2;
+using BGAPI2.Def;
 using HalconDotNet;
 using Xunit;
 
@@ -25,7 +26,7 @@ namespace VisionLib.Tests
         {
             WritePicture(Folder, CameraTest.Cam1, 4, 3, 10);
             WritePicture(Folder, CameraTest.Cam2, 5, 2, 20);
-            Environment.SetEnvironmentVariable("BGAPI2_IMAGES", Folder);
+            Environment.SetEnvironmentVariable(Defaults.ImagesVariable, Folder);
             Opened = CameraTest.Instance.OpenCameras();
         }
 
@@ -96,7 +97,7 @@ namespace VisionLib.Tests
                 Assert.Equal("On", OpenedCameras.CameraNode(name, "TriggerMode").Value);
                 Assert.Equal("All", OpenedCameras.CameraNode(name, "TriggerSource").Value);
                 Assert.Equal(1.0, OpenedCameras.CameraNode(name, "Gain").Value);
-                Assert.Equal(5000.0, OpenedCameras.CameraNode(name, "ExposureTime").Value);
+                Assert.Equal(Defaults.ExposureTime, OpenedCameras.CameraNode(name, "ExposureTime").Value);
             }
             Assert.Equal(1, BaumerSDK.IniBaumerCameraBySN("Cam3", 0, 0, out int camNum));
             Assert.Equal(0, camNum);

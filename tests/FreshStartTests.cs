@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using BGAPI2;
+using BGAPI2.Def;
 using HalconDotNet;
 using Xunit;
 
@@ -33,7 +34,7 @@ namespace VisionLib.Tests
 
         private static void OpenInThisDomain(out bool opened)
         {
-            Environment.SetEnvironmentVariable("BGAPI2_IMAGES", (string)AppDomain.CurrentDomain.GetData("folder"));
+            Environment.SetEnvironmentVariable(Defaults.ImagesVariable, (string)AppDomain.CurrentDomain.GetData("folder"));
             opened = CameraTest.Instance.OpenCameras();
         }
 
